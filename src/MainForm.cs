@@ -369,10 +369,11 @@ namespace SecurityTool
             if (val.CompareTo("All Versions") != 0)
             {
                 string path = "";
+                Dictionary<string, string> iniPaths = OSlist.Text.Equals("x86 (32-bit)") ? ProductVersionIniPathDictionaryx86 : ProductVersionIniPathDictionaryx64;
 
-                if (ProductVersionIniPathDictionaryx86.ContainsKey(Products_Combo.Text.Trim() + val))
+                if (iniPaths.ContainsKey(Products_Combo.Text.Trim() + val))
                 {
-                    path = ProductVersionIniPathDictionaryx86[(Products_Combo.Text.Trim() + val)];
+                    path = iniPaths[(Products_Combo.Text.Trim() + val)];
                 }
                 else
                 {
