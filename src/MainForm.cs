@@ -983,18 +983,20 @@ namespace SecurityTool
         }
 
         /// <summary>
-        /// An empty box leaves both variables as they were, so clearing the box never removes a
-        /// stored list. Writing the machine-wide value needs administrator rights, hence the bAdmin
-        /// guard. Neither call changes this process's own environment.
+        /// Keeps the box under MELNOVO_LICENSE_SERVER_LIST when SECALS is chosen and under
+        /// IPASSI_LICENSE_FILE otherwise. An empty box leaves the variable as it was, so clearing
+        /// the box never removes a stored list. Writing the machine-wide value needs administrator
+        /// rights, hence the bAdmin guard. Neither call changes this process's own environment.
         /// </summary>
         private void ChangeEnvVariable()
         {
             if (LICSERVER_TB.Text.Length != 0)
             {
-                Environment.SetEnvironmentVariable("IPASSI_LICENSE_FILE", LICSERVER_TB.Text, EnvironmentVariableTarget.User);
+                string envName = SECTYPE_CB.Text == "SECALS" ? "MELNOVO_LICENSE_SERVER_LIST" : "IPASSI_LICENSE_FILE";
+                Environment.SetEnvironmentVariable(envName, LICSERVER_TB.Text, EnvironmentVariableTarget.User);
                 if (bAdmin)
                 {
-                    Environment.SetEnvironmentVariable("IPASSI_LICENSE_FILE", LICSERVER_TB.Text, EnvironmentVariableTarget.Machine);
+                    Environment.SetEnvironmentVariable(envName, LICSERVER_TB.Text, EnvironmentVariableTarget.Machine);
                 }
             }
         }
@@ -1053,7 +1055,8 @@ namespace SecurityTool
                     break;
                 default:
                     MessageBox.Show("Please select a valid security type.");
-                    break;
+                    Cursor.Current = Cursors.Default;
+                    return;
             }
 
             string checkOutDir = getLatestLicensingDir();

@@ -235,7 +235,7 @@ namespace SecurityTool.Tests
                 bed.Show();
                 bed.Pick("SECTYPE_CB", "SECALS");
                 bed.Click("CHECK_BT");
-                Assert.Equal("Please select a valid security type.", bed.Messages[0]);
+                Assert.Equal(new[] { "Please select a valid security type." }, bed.Messages);
 
                 // Without the shared licensing key, the last CFI version's first folder is used.
                 bed.Key(@"SOFTWARE\ZaldeLin\SIMSCICFI\4.2", "INSTALLDIR", bed.At("CFI"));
