@@ -1272,6 +1272,7 @@ namespace SecurityTool
             }
 
             path = System.Convert.ToString(regKeyx64.GetValue("INSTALLDIR"));
+            regKeyx64.Close();
             // The 32-bit folder VC090x32 is preferred, and VC120x86 is used when it is absent
             // under INSTALLDIR.
             if (sLicenseDir.Equals("VC090x32") && !Directory.Exists(path + "\\VC090x32") )
@@ -1704,6 +1705,7 @@ namespace SecurityTool
                 if (local != null)
                 {
                     string sIniFilepath = System.Convert.ToString(local.GetValue(""));
+                    local.Close();
                     if (!sIniFilepath.Equals("") && File.Exists(sIniFilepath))
                     {//security directory doesn't always exist, so get it from the share area
                         // "0" takes the security directory from the default value of
@@ -1718,6 +1720,7 @@ namespace SecurityTool
                                 continue;
                             }
                             sLicSubFolder = System.Convert.ToString(local1.GetValue(""));
+                            local1.Close();
                         }
                         else
                         {
@@ -1794,6 +1797,7 @@ namespace SecurityTool
                 {
                     installPath = System.Convert.ToString(local.GetValue("INSTALLDIR"));
                     sIniFilepath = System.Convert.ToString(local.GetValue("SecurityIniFile"));
+                    local.Close();
 
                     if (!sIniFilepath.Equals(""))
                     {
@@ -1905,6 +1909,7 @@ namespace SecurityTool
                             }
                         }
                     }//ini path not empty
+                    local.Close();
                 }
                 num++;
             }
@@ -1942,6 +1947,7 @@ namespace SecurityTool
                 if (local != null)
                 {
                     sIniFilepath = System.Convert.ToString(local.GetValue(""));
+                    local.Close();
                     if (!sIniFilepath.Equals(""))
                     {
                         if (secSubKey.Equals("0"))
@@ -2013,6 +2019,7 @@ namespace SecurityTool
                 if (local != null)
                 {
                     sIniFilepath = System.Convert.ToString(local.GetValue(""));
+                    local.Close();
                     if (!sIniFilepath.Equals(""))
                     {
                         if (sCFIVersion.Equals("0"))
@@ -2117,6 +2124,7 @@ namespace SecurityTool
                 {
                     
                     sInstallDir = System.Convert.ToString(local.GetValue("INSTALLDIR"));
+                    local.Close();
                     if (!sInstallDir.Equals(""))
                     {
                         sIniFilepath = sInstallDir + "\\User\\SIM4MEPortal.ini";
@@ -2284,6 +2292,7 @@ namespace SecurityTool
                             }
                         }
                     }
+                    local.Close();
                 }
                 num++;
             }
@@ -2331,6 +2340,7 @@ namespace SecurityTool
                 if (local != null)
                 {
                     string sInstalledDir = System.Convert.ToString(local.GetValue(sMasterProduct + "ServerInstallDir"));
+                    local.Close();
                     if (!sInstalledDir.Equals(""))
                     {
                         string sIniFilepath = sInstalledDir + "\\Security\\Security.ini";
@@ -2422,6 +2432,7 @@ namespace SecurityTool
                 if (local != null)
                 {
                     string sIniFilepath = System.Convert.ToString(local.GetValue("SecIni"));
+                    local.Close();
                     if (!sIniFilepath.Equals(""))
                     {
                         string sSecDir;
