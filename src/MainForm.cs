@@ -153,10 +153,6 @@ namespace SecurityTool
 
             LoadFLEXNETUnsupported();
 
-            foreach (string pro in MasterProductsList)
-            {
-            }
-
             // ToList makes copies, so adding "All Products" below does not create a dictionary
             // key.
             ProductsListx86 = ProductVersionDictionaryx86.Keys.ToList();
@@ -608,8 +604,6 @@ namespace SecurityTool
                 return;
             }
 
-            getSecDirx86(sProductName + sVersion);
-
             if (ProductVersionSecurityDirx86.ContainsKey(sProductName + sVersion))
             {
                 secUpdated = FlexNet11Support(sProductName, sProductVersion);
@@ -683,8 +677,6 @@ namespace SecurityTool
                 return;
             }
 
-            getSecDirx64(sProductName + sVersion);
-
             if (ProductVersionSecurityDirx64.ContainsKey(sProductName + sVersion))
             {
                 secUpdated = FlexNet11Support(sProductName, sProductVersion);
@@ -722,7 +714,7 @@ namespace SecurityTool
         /// </summary>
         private string FlexNet11Support(string sProduct, string sVersion)
         {
-            string sSecType = SECTYPE_CB.Text.ToString();
+            string sSecType = SECTYPE_CB.Text;
 
             switch (sSecType)
             {
@@ -892,10 +884,9 @@ namespace SecurityTool
         /// </summary>
         private void UpdateAllVersionsx86(string sProductName)
         {
-            foreach (string ver1 in ProductVersionDictionaryx86[sProductName])
+            foreach (string ver in ProductVersionDictionaryx86[sProductName])
             {
-                string ver = ver1;
-                string sVersion = Regex.Replace(ver1, "[.]", "");
+                string sVersion = Regex.Replace(ver, "[.]", "");
                 if (ver.Equals("All Versions"))
                 {
                     continue;
@@ -913,9 +904,7 @@ namespace SecurityTool
 
                 if (ProductVersionSecurityDirx86.ContainsKey(sProductName + sVersion))
                 {
-                    string secUpdated;
-
-                    secUpdated = FlexNet11Support(sProductName, ver);
+                    string secUpdated = FlexNet11Support(sProductName, ver);
                     string filedll = getSecDirx86(sProductName + sVersion) + "\\" + secUpdated + ".dll";
                     string SimCI = getSecDirx86(sProductName + sVersion) + "\\ScIntf.dll";
 
@@ -940,10 +929,9 @@ namespace SecurityTool
         /// </summary>
         private void UpdateAllVersionsx64(string sProductName)
         {
-            foreach (string ver1 in ProductVersionDictionaryx64[sProductName])
+            foreach (string ver in ProductVersionDictionaryx64[sProductName])
             {
-                string ver = ver1;
-                string sVersion = Regex.Replace(ver1, "[.]", "");
+                string sVersion = Regex.Replace(ver, "[.]", "");
                 if (ver.Equals("All Versions"))
                 {
                     continue;
@@ -961,8 +949,7 @@ namespace SecurityTool
 
                 if (ProductVersionSecurityDirx64.ContainsKey(sProductName + sVersion))
                 {
-                    string secUpdated;
-                    secUpdated = FlexNet11Support(sProductName, ver);
+                    string secUpdated = FlexNet11Support(sProductName, ver);
                     string filedll = getSecDirx64(sProductName + sVersion) + "\\" + secUpdated + ".dll";
                     string SimCI = getSecDirx64(sProductName + sVersion) + "\\ScIntf.dll";
 
@@ -2108,13 +2095,11 @@ namespace SecurityTool
                 string sIniFilepath;
                 string sSecDir;
 
-                Microsoft.Win32.RegistryKey regKeyx64;
                 RegistryKey regKeyRegView;
                 if (x64)
                 {
                     regKeyRegView = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                    regKeyx64 = regKeyRegView.OpenSubKey(key);
-                    local = regKeyx64;
+                    local = regKeyRegView.OpenSubKey(key);
                 }
                 else
                 {
@@ -2214,8 +2199,6 @@ namespace SecurityTool
 
                 string key = "SOFTWARE\\ZALDELIN\\" + sMasterProduct + "\\" + sVersion;
 
-                Microsoft.Win32.RegistryKey regKeyx64;
-
                 RegistryKey regKeyRegView;
                 RegistryKey local;
 
@@ -2223,8 +2206,7 @@ namespace SecurityTool
                 if (x64)
                 {//PROII x64
                     regKeyRegView = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                    regKeyx64 = regKeyRegView.OpenSubKey(key);
-                    local = regKeyx64;
+                    local = regKeyRegView.OpenSubKey(key);
                 }
                 else
                 {
@@ -2321,16 +2303,13 @@ namespace SecurityTool
 
                 string key = "SOFTWARE\\ZALDELIN\\" + sMasterProduct + "\\" + sVersion + "\\Installation Info";
 
-                Microsoft.Win32.RegistryKey regKeyx64;
-
                 RegistryKey regKeyRegView;
                 RegistryKey local;
 
                 if (x64)
                 {
                     regKeyRegView = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                    regKeyx64 = regKeyRegView.OpenSubKey(key);
-                    local = regKeyx64;
+                    local = regKeyRegView.OpenSubKey(key);
                 }
                 else
                 {
