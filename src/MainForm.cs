@@ -111,7 +111,7 @@ namespace SecurityTool
         /// them, and OLD_PRODUCTS is read before anything can be applied. 32-bit entries are
         /// gathered first, and the 64-bit registry view is searched only on a 64-bit Windows.
         /// </summary>
-        private void Form1_Load(object sender, EventArgs e)
+        private void MainForm_Load(object sender, EventArgs e)
         {
             this.FormBorderStyle = FormBorderStyle.FixedSingle;
             CHECK_BT.Visible = true; //USB should always have the applicaton, so we will always have it visible.
@@ -379,71 +379,70 @@ namespace SecurityTool
                     return;
                 }
 
-                string str_1;
-                str_1 = this.IniReadValue(path, "wss_Security", "Type");
+                string sStoredType = this.IniReadValue(path, "wss_Security", "Type");
 
                 // IniReadValue returns empty for a missing file, section or key as well. The
                 // message is shown, and the final branch then sets the type box to empty.
-                if (str_1.CompareTo("") == 0)
+                if (sStoredType.CompareTo("") == 0)
                 {
                     MessageBox.Show("Error while reading security type for " + Products_Combo.Text.Trim() + " " + PRODUCTVER_CB.Text.Trim());
                 }
 
-                if (str_1.Equals("FLXNET"))
+                if (sStoredType.Equals("FLXNET"))
                 {
                     SECTYPE_CB.Text = "FLXNET11";
                 }
-                else if (str_1.Equals("TKNNET"))
+                else if (sStoredType.Equals("TKNNET"))
                 {
                     SECTYPE_CB.Text = "TOKENNET";
                 }
-                else if (str_1.Equals("FNP1111BAK"))
+                else if (sStoredType.Equals("FNP1111BAK"))
                 {
                     SECTYPE_CB.Text = "FNP1111";
                 }
-                else if (str_1.Equals("TKN1111BAK"))
+                else if (sStoredType.Equals("TKN1111BAK"))
                 {
                     SECTYPE_CB.Text = "TKN1111";
                 }
-                else if (str_1.Equals("FNP1112BAK"))
+                else if (sStoredType.Equals("FNP1112BAK"))
                 {
                     SECTYPE_CB.Text = "FNP1112";
                 }
-                else if (str_1.Equals("TKN1112BAK"))
+                else if (sStoredType.Equals("TKN1112BAK"))
                 {
                     SECTYPE_CB.Text = "TKN1112";
                 }
-                else if (str_1.Equals("FNP1113BAK"))
+                else if (sStoredType.Equals("FNP1113BAK"))
                 {
                     SECTYPE_CB.Text = "FNP1113";
                 }
-                else if (str_1.Equals("TKN1113BAK"))
+                else if (sStoredType.Equals("TKN1113BAK"))
                 {
                     SECTYPE_CB.Text = "TKN1113";
                 }
-                else if (str_1.Equals("FNP1114BAK"))
+                else if (sStoredType.Equals("FNP1114BAK"))
                 {
                     SECTYPE_CB.Text = "FNP1114";
                 }
-                else if (str_1.Equals("TKN1114BAK"))
+                else if (sStoredType.Equals("TKN1114BAK"))
                 {
                     SECTYPE_CB.Text = "TKN1114";
                 }
-                else if (str_1.Equals("FNP1116BAK"))
+                else if (sStoredType.Equals("FNP1116BAK"))
                 {
                     SECTYPE_CB.Text = "FNP1116";
                 }
-                else if (str_1.Equals("TKN1116BAK"))
+                else if (sStoredType.Equals("TKN1116BAK"))
                 {
                     SECTYPE_CB.Text = "TKN1116";
                 }
-                else if (str_1.Equals("SECALS"))
+                else if (sStoredType.Equals("SECALS"))
                 {
                     SECTYPE_CB.Text = "SECALS";
                 }
                 else
                 {
-                    SECTYPE_CB.Text = str_1;
+                    SECTYPE_CB.Text = sStoredType;
                 }
             }
 
@@ -469,9 +468,9 @@ namespace SecurityTool
                     return false;
                 }
 
-                foreach (string ver1 in ProductVersionDictionaryx86[selectedProduct])
+                foreach (string ver in ProductVersionDictionaryx86[selectedProduct])
                 {
-                    selectedVersion = Regex.Replace(ver1, "[.]", "");
+                    selectedVersion = Regex.Replace(ver, "[.]", "");
                     if (!ProductAndPortalVersionDictionaryx86.ContainsKey(selectedProduct + selectedVersion) && !selectedVersion.Equals("All Versions") )
                     {
                         return false;
@@ -563,7 +562,7 @@ namespace SecurityTool
         }
 
         /// <summary>
-        /// "All Products" lives only in the list copies built in Form1_Load, so every key here is a
+        /// "All Products" lives only in the list copies built in MainForm_Load, so every key here is a
         /// real product.
         /// </summary>
         private void UpdateAllProductsx86()
@@ -628,8 +627,8 @@ namespace SecurityTool
                     {
                         StringBuilder sbResult = new StringBuilder(255);
                         GetPrivateProfileString("GUIDefaults", "SysConfigDir", "", sbResult, 255, path);
-                        String val = sbResult + "proii.ini";
-                        IniWriteValue(val, "wss_Security", "Type", secUpdated);
+                        String sProiiIniPath = sbResult + "proii.ini";
+                        IniWriteValue(sProiiIniPath, "wss_Security", "Type", secUpdated);
                     }
                 }
                 else
@@ -694,8 +693,8 @@ namespace SecurityTool
                     {
                         StringBuilder sbResult = new StringBuilder(255);
                         GetPrivateProfileString("GUIDefaults", "SysConfigDir", "", sbResult, 255, path);
-                        String val = sbResult + "proii.ini";
-                        IniWriteValue(val, "wss_Security", "Type", secUpdated);
+                        String sProiiIniPath = sbResult + "proii.ini";
+                        IniWriteValue(sProiiIniPath, "wss_Security", "Type", secUpdated);
                     }
                 }
                 else
@@ -839,9 +838,9 @@ namespace SecurityTool
         {
             if (sProductVersion.Equals("All Versions"))
             {
-                foreach (string ver1 in ProductVersionDictionaryx86[sProductName])
+                foreach (string ver in ProductVersionDictionaryx86[sProductName])
                 {
-                    string sVersion = Regex.Replace(ver1, "[.]", "");
+                    string sVersion = Regex.Replace(ver, "[.]", "");
                     if (!sVersion.Equals("All Versions"))
                     {
                         UpdatePortalIni(sProductName, sVersion);
@@ -1240,26 +1239,26 @@ namespace SecurityTool
                 sKeyDirPath = "SOFTWARE\\ZaldeLin\\SIMSCICFI\\" + sCFIVersion;
             }
 
-            RegistryKey regKeyx64;
+            RegistryKey regKey;
             if (x64)
             {
                 sLicenseDir = "VC120x64";
                 RegistryKey regKeyRegView = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64);
-                regKeyx64 = regKeyRegView.OpenSubKey(sKeyDirPath);
+                regKey = regKeyRegView.OpenSubKey(sKeyDirPath);
             }
             else
             {
                 sLicenseDir = "VC090x32";
-                regKeyx64 = Registry.LocalMachine.OpenSubKey(sKeyDirPath);
+                regKey = Registry.LocalMachine.OpenSubKey(sKeyDirPath);
             }
 
-            if (regKeyx64 == null)
+            if (regKey == null)
             {
                 return path;
             }
 
-            path = System.Convert.ToString(regKeyx64.GetValue("INSTALLDIR"));
-            regKeyx64.Close();
+            path = System.Convert.ToString(regKey.GetValue("INSTALLDIR"));
+            regKey.Close();
             // The 32-bit folder VC090x32 is preferred, and VC120x86 is used when it is absent
             // under INSTALLDIR.
             if (sLicenseDir.Equals("VC090x32") && !Directory.Exists(path + "\\VC090x32") )
@@ -1534,7 +1533,7 @@ namespace SecurityTool
             this.MaximizeBox = false;
             this.Name = "MainForm";
             this.Text = "Licensing Management Tool";
-            this.Load += new System.EventHandler(this.Form1_Load);
+            this.Load += new System.EventHandler(this.MainForm_Load);
             this.ResumeLayout(false);
             this.PerformLayout();
 
@@ -1667,7 +1666,7 @@ namespace SecurityTool
             ZaldeLin_Key_Base = "SOFTWARE\\";
 
             string[] strArrKey;
-            bool isPort = false;
+            bool x64 = false;
 
             for (num = 0;; ++num)
             {
@@ -1711,7 +1710,7 @@ namespace SecurityTool
                         }
                         else
                         {
-                            sLicSubFolder = getLicensingPath(sCFIVersion, isPort);
+                            sLicSubFolder = getLicensingPath(sCFIVersion, x64);
                         }
 
                         if (sLicSubFolder.Equals(""))
@@ -1757,11 +1756,11 @@ namespace SecurityTool
             string sIniFilepath;
             string sSecDir;
             string installPath;
-            string subkey;
+            string sMasterProduct;
             string version;
-            string secSubKey;
-            string str1;
-            bool isPort = false;
+            string sCFIVersion;
+            string sProductKey;
+            bool x64 = false;
 
             for (num = 0; ; ++num)
             {
@@ -1772,9 +1771,9 @@ namespace SecurityTool
                 }
                 string[] strArrKey = str.Split(new char[1] { ',' });
 
-                subkey = strArrKey[0];
+                sMasterProduct = strArrKey[0];
                 version = strArrKey[1];
-                secSubKey = strArrKey[2];
+                sCFIVersion = strArrKey[2];
 
                 key = "SOFTWARE\\ZALDELIN\\SIM4ME\\" + version;
 
@@ -1788,37 +1787,37 @@ namespace SecurityTool
 
                     if (!sIniFilepath.Equals(""))
                     {
-                        if (secSubKey.Equals("0"))
+                        if (sCFIVersion.Equals("0"))
                         {
                             sSecDir = installPath + "\\Servers\\Bin";
                         }
                         else
                         {
-                            sSecDir = getLicensingPath(secSubKey, isPort);
+                            sSecDir = getLicensingPath(sCFIVersion, x64);
                         }
 
                         if (!sSecDir.Equals(""))
                         {
-                            str1 = Regex.Replace(version, "[.]", "");
+                            sProductKey = Regex.Replace(version, "[.]", "");
 
-                            if (!ProductVersionIniPathDictionaryx86.ContainsKey(subkey + str1) && File.Exists(sIniFilepath))
+                            if (!ProductVersionIniPathDictionaryx86.ContainsKey(sMasterProduct + sProductKey) && File.Exists(sIniFilepath))
                             {
-                                ProductVersionIniPathDictionaryx86.Add(subkey + str1, sIniFilepath);
+                                ProductVersionIniPathDictionaryx86.Add(sMasterProduct + sProductKey, sIniFilepath);
                             }
 
-                            if (!ProductVersionSecurityDirx86.ContainsKey(subkey + str1) && Directory.Exists(sSecDir))
+                            if (!ProductVersionSecurityDirx86.ContainsKey(sMasterProduct + sProductKey) && Directory.Exists(sSecDir))
                             {
-                                ProductVersionSecurityDirx86.Add(subkey + str1, sSecDir);
+                                ProductVersionSecurityDirx86.Add(sMasterProduct + sProductKey, sSecDir);
                             }
 
 
-                            if (ProductVersionDictionaryx86.ContainsKey(subkey))
+                            if (ProductVersionDictionaryx86.ContainsKey(sMasterProduct))
                             {
-                                ProductVersionDictionaryx86[subkey].Add(version);
+                                ProductVersionDictionaryx86[sMasterProduct].Add(version);
                             }
                             else
                             {
-                                ProductVersionDictionaryx86.Add(subkey, new List<string>() { version });
+                                ProductVersionDictionaryx86.Add(sMasterProduct, new List<string>() { version });
                             }
                         }//sSecDir
                         
@@ -1924,7 +1923,7 @@ namespace SecurityTool
                 string sProgID = strArrKey[0];
                 string sVersion = strArrKey[1];
                 string sCompany = strArrKey[2];
-                string secSubKey = strArrKey[3];
+                string sCFIVersion = strArrKey[3];
 
                 string sIniFilepath;
                 string sSecDir;
@@ -1937,13 +1936,13 @@ namespace SecurityTool
                     local.Close();
                     if (!sIniFilepath.Equals(""))
                     {
-                        if (secSubKey.Equals("0"))
+                        if (sCFIVersion.Equals("0"))
                         {
                             sSecDir = IniReadValue(sIniFilepath, "Directories", "CalcDir");
                         }
                         else
                         {
-                            sSecDir = getLicensingPath(secSubKey, false);
+                            sSecDir = getLicensingPath(sCFIVersion, false);
                         }
 
 
@@ -1994,14 +1993,14 @@ namespace SecurityTool
                 }
                 string[] strArrKey = str.Split(new char[1] { ',' });
 
-                string sCompany = strArrKey[0];
+                string sMasterProduct = strArrKey[0];
                 string sVersion = strArrKey[1];
                 string sCFIVersion = strArrKey[2];
 
                 string sIniFilepath;
                 string sSecDir;
                 string sProductKey;
-                string key = "SOFTWARE\\ZALDELIN\\" + sCompany + "\\" + sVersion + "\\Ini_File";
+                string key = "SOFTWARE\\ZALDELIN\\" + sMasterProduct + "\\" + sVersion + "\\Ini_File";
                 RegistryKey local = Registry.LocalMachine.OpenSubKey(key);
                 if (local != null)
                 {
@@ -2021,23 +2020,23 @@ namespace SecurityTool
                         if (!sSecDir.Equals(""))
                         {
                             sProductKey = Regex.Replace(sVersion, "[.]", "");
-                            if (!ProductVersionIniPathDictionaryx86.ContainsKey(sCompany + sProductKey) && File.Exists(sIniFilepath))
+                            if (!ProductVersionIniPathDictionaryx86.ContainsKey(sMasterProduct + sProductKey) && File.Exists(sIniFilepath))
                             {
-                                ProductVersionIniPathDictionaryx86.Add(sCompany + sProductKey, sIniFilepath);
+                                ProductVersionIniPathDictionaryx86.Add(sMasterProduct + sProductKey, sIniFilepath);
                             }
 
-                            if (!ProductVersionSecurityDirx86.ContainsKey(sCompany + sProductKey) && Directory.Exists(sSecDir))
+                            if (!ProductVersionSecurityDirx86.ContainsKey(sMasterProduct + sProductKey) && Directory.Exists(sSecDir))
                             {
-                                ProductVersionSecurityDirx86.Add(sCompany + sProductKey, sSecDir);
+                                ProductVersionSecurityDirx86.Add(sMasterProduct + sProductKey, sSecDir);
                             }
 
-                            if (ProductVersionDictionaryx86.ContainsKey(sCompany))
+                            if (ProductVersionDictionaryx86.ContainsKey(sMasterProduct))
                             {
-                                ProductVersionDictionaryx86[sCompany].Add(sVersion);
+                                ProductVersionDictionaryx86[sMasterProduct].Add(sVersion);
                             }
                             else
                             {
-                                ProductVersionDictionaryx86.Add(sCompany, new List<string>() { sVersion });
+                                ProductVersionDictionaryx86.Add(sMasterProduct, new List<string>() { sVersion });
                             }
                         }
                     }
@@ -2195,7 +2194,7 @@ namespace SecurityTool
 
                 string sMasterProduct = strArrKey[0];
                 string sVersion = strArrKey[1];
-                string secSubKey = strArrKey[2];
+                string sCFIVersion = strArrKey[2];
 
                 string key = "SOFTWARE\\ZALDELIN\\" + sMasterProduct + "\\" + sVersion;
 
@@ -2219,13 +2218,13 @@ namespace SecurityTool
                     {
                         string sSecDir;
                        
-                        if (secSubKey == "0")
+                        if (sCFIVersion == "0")
                         {
                             sSecDir = System.Convert.ToString(local.GetValue("SecDir"));
                         }
                         else
                         {
-                            sSecDir = getLicensingPath(secSubKey, x64);
+                            sSecDir = getLicensingPath(sCFIVersion, x64);
                         }
                         if (!sSecDir.Equals(""))
                         {
@@ -2299,7 +2298,7 @@ namespace SecurityTool
 
                 string sMasterProduct = strArrKey[0];
                 string sVersion = strArrKey[1];
-                string secSubKey = strArrKey[2];
+                string sCFIVersion = strArrKey[2];
 
                 string key = "SOFTWARE\\ZALDELIN\\" + sMasterProduct + "\\" + sVersion + "\\Installation Info";
 
@@ -2325,13 +2324,13 @@ namespace SecurityTool
                         string sIniFilepath = sInstalledDir + "\\Security\\Security.ini";
                         string sSecDir;
 
-                        if (secSubKey.Equals("0"))
+                        if (sCFIVersion.Equals("0"))
                         {
                             sSecDir = sInstalledDir + "\\Bin";
                         }
                         else
                         {
-                            sSecDir = getLicensingPath(secSubKey, x64);
+                            sSecDir = getLicensingPath(sCFIVersion, x64);
                         }
 
                         if (sSecDir != "")
@@ -2404,7 +2403,7 @@ namespace SecurityTool
 
                 string sMasterProduct = strArrKey[0];
                 string sVersion = strArrKey[1];
-                string secSubKey = strArrKey[2];
+                string sCFIVersion = strArrKey[2];
 
                 string key = "SOFTWARE\\ZALDELIN\\" + sMasterProduct + "\\" + sVersion;
                 RegistryKey local = Registry.LocalMachine.OpenSubKey(key);
@@ -2416,7 +2415,7 @@ namespace SecurityTool
                     {
                         string sSecDir;
 
-                        sSecDir = getLicensingPath(secSubKey, false);
+                        sSecDir = getLicensingPath(sCFIVersion, false);
 
                         if (!sSecDir.Equals(""))
                         {
@@ -2465,10 +2464,10 @@ namespace SecurityTool
                 }
                 string[] strArrKey = str.Split(new char[1] { ',' });
 
-                string sProductNameVer = strArrKey[0];
+                string sProductName = strArrKey[0];
                 string sVersion = strArrKey[1];
 
-                OldProductSupportList.Add(sProductNameVer + sVersion);
+                OldProductSupportList.Add(sProductName + sVersion);
 
                 num++;
             }
